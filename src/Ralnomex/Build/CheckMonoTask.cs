@@ -1,0 +1,26 @@
+using System.IO;
+using Ralnomex.Build;
+using Microsoft.Build.Framework;
+
+namespace Ralnomex.Build
+{
+    /// <summary>
+    /// Fails the build when the Mono library folder can be neither found nor unpacked. A null path
+    /// gives false from Directory.Exists.
+    /// </summary>
+    public class CheckMonoTask : Microsoft.Build.Utilities.Task
+    {
+        public override bool Execute()
+        {
+            var monolibraryPath = DependenceResolver.GetMonoLibraryPath();
+
+            if (!Directory.Exists(monolibraryPath))
+            {
+                Log.LogError("Mono lib not found in " + monolibraryPath);
+                return false;
+            }
+
+            return true;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace Ralnomex
+{
+    internal class BuildMachineConfig : ConnectConfig
+    {
+        public string ProjectsPath { get; set; }
+        public Dictionary<string, object> Properties { get; set; }
+    }
+}

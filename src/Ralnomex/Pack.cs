@@ -1,0 +1,90 @@
+using System.IO.Compression;
+
+namespace Ralnomex;
+
+public static class Pack
+{
+    private class Symlink
+    {
+        internal Symlink(string path, string pathToTarget)
+        {
+            Path = path;
+            PathToTarget = pathToTarget;
+        }
+
+        internal string Path;
+        internal string PathToTarget;
+    }
+
+    public static void Unpack(string packFileName)
+    {
+        var directory = PathCombine.Combine(Path.GetDirectoryName(packFileName), Path.GetFileNameWithoutExtension(packFileName));
+        if (Directory.Exists(directory))
+        {
+            Directory.Delete(directory, true);
+        }
+
+        var symlinks = new List<Symlink>();
+        using (var archive = ZipFile.Open(packFileName, ZipArchiveMode.Read))
+        {
+            foreach (var entry in archive.Entries)
+            {
+                var fileName = entry.FullName;
+                if (OperatingSystem.IsWindows())
+                {
+                    fileName = fileName.Replace('/', '\\');
+                }
+                else
+                {
+                    fileName = fileName.Replace('\\', '/');
+                }
+                var fileTo = PathCombine.Combine(directory, fileName);
+                
+                if (entry.Length == 0)
+                {
+                    if (fileName.EndsWith('/') || fileName.EndsWith('\\'))
+                    {
+                        Directory.CreateDirectory(fileTo);
+                        continue;
+                    }
+                }
+                
+                Directory.CreateDirectory(Path.GetDirectoryName(fileTo));
+
+                using (var stream = entry.Open())
+                {
+                    if (((entry.ExternalAttributes >> 16) & 0xA000) == 0xA000)
+                    {
+                        var target = new StreamReader(stream).ReadToEnd();
+                        if (OperatingSystem.IsWindows())
+                        {
+                            target = target.Replace('/', '\\');
+                        }
+                        if (File.Exists(fileTo))
+                        {
+                            File.Delete(fileTo);
+                        }
+                        symlinks.Add(new Symlink(fileTo, target));
+                        continue;
+                    }
+                    using (FileStream fileStream = new FileStream(fileTo, FileMode.Create, FileAccess.Write, FileShare.None))
+                    {
+                        stream.CopyTo(fileStream);
+                    }
+                }
+                
+            }
+        }
+        foreach (var entry in symlinks)
+        {
+            try
+            {   
+                File.CreateSymbolicLink(entry.Path , entry.PathToTarget);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("Error: " + e.Message);
+            }
+        }
+    }
+}
