@@ -91,18 +91,17 @@ public class RCCResourceLibrary
         foreach (string filename in m_fileNames)
         {
             string fn = filename;
-            FileStream file;
+            Stream file;
             string currentPath;
 
-            // "-" is shown as "(stdin)", but the code then opens a file by that name in the same
-            // way as any other path.
+            // "-" reads the resource file from standard input and is shown as "(stdin)".
             if (fn == "-")
             {
                 fn = "(stdin)";
                 currentPath = Directory.GetCurrentDirectory();
                 try
                 {
-                    file = new FileStream(fn, FileMode.Open, FileAccess.Read);
+                    file = Console.OpenStandardInput();
                 }
                 catch (Exception ex)
                 {
@@ -206,9 +205,8 @@ public class RCCResourceLibrary
                             language = QLocale.Language.C;
                             country = QLocale.Country.AnyCountry;
 
-                            currentPrefix = xml.GetAttribute(ATTRIBUTE_PREFIX);
-                            // A missing prefix attribute leaves a null here and throws, which is
-                            // reported as a parse error. An empty prefix becomes "/".
+                            // A missing or empty prefix becomes "/", as in Qt.
+                            currentPrefix = xml.GetAttribute(ATTRIBUTE_PREFIX) ?? "";
                             if (!currentPrefix!.StartsWith(slash))
                             {
                                 currentPrefix = slash + currentPrefix;
@@ -360,6 +358,12 @@ public class RCCResourceLibrary
 
                                 foreach (RCCFileInfo info in infos)
                                 {
+                                    // The file itself is named by the alias or the text; further
+                                    // entries that a loader made from it keep their own names.
+                                    if (info.m_fullName == file.FullName)
+                                    {
+                                        info.m_name = Path.GetFileName(fileName);
+                                    }
                                     AddFile(fileName, info);
                                 }
                                 break;
@@ -606,7 +610,7 @@ public class RCCResourceLibrary
         return map;
     }
 
-    public bool Output(Stream outDevice, Stream tempDevice, StreamWriter? errorDevice = null)
+    public bool Output(Stream outDevice, Stream? tempDevice = null, StreamWriter? errorDevice = null)
     {
         m_errorDevice = errorDevice;
 
@@ -630,7 +634,7 @@ public class RCCResourceLibrary
                 int i = 0;
                 while (i < DATA_MARKER.Length)
                 {
-                    int read = tempDevice.ReadByte();
+                    int read = tempDevice!.ReadByte();
                     if (read < 0)
                     {
                         if (gotData)
@@ -989,31 +993,31 @@ public class RCCResourceLibrary
 
             if (m_useNameSpace)
             {
-                WriteString("#ifdef QT_NAMESPACE\\n\n" +
-                            "                                #  define QT_RCC_PREPEND_NAMESPACE(name) ::QT_NAMESPACE::name\\n\n" +
-                            "                                #  define QT_RCC_MANGLE_NAMESPACE0(x) x\\n\n" +
-                            "                                #  define QT_RCC_MANGLE_NAMESPACE1(a, b) a##_##b\\n\n" +
-                            "                                #  define QT_RCC_MANGLE_NAMESPACE2(a, b) QT_RCC_MANGLE_NAMESPACE1(a,b)\\n\n" +
-                            "                                #  define QT_RCC_MANGLE_NAMESPACE(name) QT_RCC_MANGLE_NAMESPACE2( \\\\\\n\n" +
-                            "                                        QT_RCC_MANGLE_NAMESPACE0(name), QT_RCC_MANGLE_NAMESPACE0(QT_NAMESPACE))\\n\n" +
-                            "                                #else\\n\n" +
-                            "                                #   define QT_RCC_PREPEND_NAMESPACE(name) name\\n\n" +
-                            "                                #   define QT_RCC_MANGLE_NAMESPACE(name) name\\n\n" +
-                            "                                #endif\\n\\n");
+                WriteString("#ifdef QT_NAMESPACE\n" +
+                            "#  define QT_RCC_PREPEND_NAMESPACE(name) ::QT_NAMESPACE::name\n" +
+                            "#  define QT_RCC_MANGLE_NAMESPACE0(x) x\n" +
+                            "#  define QT_RCC_MANGLE_NAMESPACE1(a, b) a##_##b\n" +
+                            "#  define QT_RCC_MANGLE_NAMESPACE2(a, b) QT_RCC_MANGLE_NAMESPACE1(a,b)\n" +
+                            "#  define QT_RCC_MANGLE_NAMESPACE(name) QT_RCC_MANGLE_NAMESPACE2( \\\n" +
+                            "        QT_RCC_MANGLE_NAMESPACE0(name), QT_RCC_MANGLE_NAMESPACE0(QT_NAMESPACE))\n" +
+                            "#else\n" +
+                            "#   define QT_RCC_PREPEND_NAMESPACE(name) name\n" +
+                            "#   define QT_RCC_MANGLE_NAMESPACE(name) name\n" +
+                            "#endif\n\n");
 
-                WriteString("#ifdef QT_NAMESPACE\\n\n" +
-                            "                                namespace QT_NAMESPACE {\\n\n" +
-                            "                                #endif\\n\\n");
+                WriteString("#ifdef QT_NAMESPACE\n" +
+                            "namespace QT_NAMESPACE {\n" +
+                            "#endif\n\n");
             }
             if (m_root != null)
             {
                 WriteString("bool qRegisterResourceData\n" +
-                            "                        (int, const unsigned char *, \n" +
-                            "                        const unsigned char *, const unsigned char *);\\n\\n");
+                            "    (int, const unsigned char *,\n" +
+                            "    const unsigned char *, const unsigned char *);\n\n");
 
                 WriteString("bool qUnregisterResourceData\n" +
-                            "                        (int, const unsigned char *, \n" +
-                            "                        const unsigned char *, const unsigned char *);\\n\\n");
+                            "    (int, const unsigned char *,\n" +
+                            "    const unsigned char *, const unsigned char *);\n\n");
             }
 
             if (m_useNameSpace)
@@ -1033,8 +1037,8 @@ public class RCCResourceLibrary
             {
                 WriteString("    ");
                 WriteAddNamespaceFunction("qRegisterResourceData");
-                WriteString("\\n        (0x01, qt_resource_struct, \n" +
-                            "                               qt_resource_name, qt_resource_data);\\n");
+                WriteString("\n        (0x01, qt_resource_struct,\n" +
+                            "         qt_resource_name, qt_resource_data);\n");
             }
 
             WriteString("    return 1;\n");
@@ -1053,19 +1057,19 @@ public class RCCResourceLibrary
             {
                 WriteString("    ");
                 WriteAddNamespaceFunction("qUnregisterResourceData");
-                WriteString("\\n       (0x01, qt_resource_struct, \n" +
-                            "                              qt_resource_name, qt_resource_data);\\n");
+                WriteString("\n        (0x01, qt_resource_struct,\n" +
+                            "         qt_resource_name, qt_resource_data);\n");
             }
 
             WriteString("    return 1;\n");
             WriteString("}\n\n");
 
-            WriteString("namespace {\\n\n" +
-                        "                             struct initializer {\\n\n" +
-                        "                                 initializer() { QT_RCC_MANGLE_NAMESPACE(" + initFuncName + ")(); }\\n\n" +
-                        "                                 ~initializer() { QT_RCC_MANGLE_NAMESPACE(" + cleanupFuncName + ")(); }\\n\n" +
-                        "                             } dummy;\\n\n" +
-                        "                          }\\n");
+            WriteString("namespace {\n" +
+                        "struct initializer {\n" +
+                        "    initializer() { QT_RCC_MANGLE_NAMESPACE(" + initFuncName + ")(); }\n" +
+                        "    ~initializer() { QT_RCC_MANGLE_NAMESPACE(" + cleanupFuncName + ")(); }\n" +
+                        "} dummy;\n" +
+                        "}\n");
         }
         else if (m_format == Format.Binary)
         {
@@ -1119,12 +1123,11 @@ public class RCCResourceLibrary
         }
         else
         {
-            // C output writes each of the four bytes as a hex literal. The cast to ushort keeps
-            // the higher bits, and WriteHex only indexes correctly for values below 256.
-            WriteHex((ushort)(number >> 24));
-            WriteHex((ushort)(number >> 16));
-            WriteHex((ushort)(number >> 8));
-            WriteHex((ushort)(number));
+            // C output writes each of the four bytes as a hex literal.
+            WriteHex((byte)(number >> 24));
+            WriteHex((byte)(number >> 16));
+            WriteHex((byte)(number >> 8));
+            WriteHex((byte)(number));
         }
     }
 
@@ -1137,8 +1140,8 @@ public class RCCResourceLibrary
         }
         else
         {
-            WriteHex((ushort)(number >> 8));
-            WriteHex((ushort)(number));
+            WriteHex((byte)(number >> 8));
+            WriteHex((byte)(number));
         }
     }
 

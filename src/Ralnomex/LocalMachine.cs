@@ -12,7 +12,7 @@ namespace Ralnomex
 		{
 			// Anything that is neither Windows nor macOS is treated as Linux, so other Unix
 			// systems take the Linux paths.
-			OS = System.OperatingSystem.IsWindows() ? MachineOS.Windows : System.OperatingSystem.IsMacOS() ? MachineOS.MacOS : MachineOS.Linux;
+			OS = System.OperatingSystem.IsWindows() ? MachineOS.Windows : System.OperatingSystem.IsMacOS() ? MachineOS.Mac : MachineOS.Linux;
 		}
 
 		public override String GetHomePath()
@@ -29,12 +29,11 @@ namespace Ralnomex
 		}
 
 		/// <summary>
-		/// Unlike UploadFile this copy does not overwrite, so it throws if the local file already
-		/// exists.
+		/// Like UploadFile this copy overwrites an existing local file.
 		/// </summary>
 		public override async Task DownloadFile(String localPath, String remotePath)
 		{
-			File.Copy(remotePath, localPath);
+			File.Copy(remotePath, localPath, true);
 		}
 
 		public override void WriteAllText(String remoteFilePath, String text)
@@ -254,6 +253,16 @@ namespace Ralnomex
 				AppDomain.CurrentDomain.ProcessExit -= processExitHandler;
 			}
 			return exitCode;
+		}
+
+		/// <summary>
+		/// Runs the command through the same shell as Execute and returns the lines it prints.
+		/// </summary>
+		public override String ExecuteCommand(String command)
+		{
+			List<String> output = new List<String>();
+			Execute(command, null!, output).GetAwaiter().GetResult();
+			return String.Join("\n", output);
 		}
 
 		public override void SetFileLastWriteTime(String remotePath, DateTime lastWriteTime)

@@ -193,7 +193,7 @@ internal class RemoteSSHMachine : BaseMachine
             string response = null;
             void OnShellStreamOnDataReceived(object sender, Renci.SshNet.Common.ShellDataEventArgs eventArgs)
             {
-                var res = shellStream.Encoding.GetString(eventArgs.Data).Trim();
+                var res = _connectionInfo.Encoding.GetString(eventArgs.Data).Trim();
                 // Any chunk holding a key gets its answer, so one prompt split across two chunks
                 // may not be answered, and a repeated prompt is answered every time.
                 foreach (var answer in answers)
@@ -231,12 +231,23 @@ internal class RemoteSSHMachine : BaseMachine
                 if (string.IsNullOrEmpty(exec))
                     exec = command;
 
+                // The shell prints the exit status as it exits; the marker is split in the
+                // command, so only the printed line carries it whole.
+                if (OS != MachineOS.Windows)
+                    exec = "trap 'echo RalnomexExit\"\"Status=$?' EXIT; " + exec;
+
                 shellStream.WriteLine(exec);
                 bool isEmpty = false;
-                // Reading stops at the first null from ReadLine, which is expected once the shell
-                // closes.
-                while ((response = shellStream.ReadLine(TimeSpan.FromSeconds(0))) != null)
+                // ReadLine waits for the next line and gives null once the shell closes.
+                while ((response = shellStream.ReadLine()) != null)
                 {
+                    var exitMatch = System.Text.RegularExpressions.Regex.Match(response, "RalnomexExitStatus=(\\d+)");
+                    if (exitMatch.Success)
+                    {
+                        exitStatus = int.Parse(exitMatch.Groups[1].Value);
+                        continue;
+                    }
+
                     if (answers != null)
                     {
                         bool isFound = false;
@@ -278,7 +289,6 @@ internal class RemoteSSHMachine : BaseMachine
                 }
 
                 shellStream.DataReceived -= OnShellStreamOnDataReceived;
-                exitStatus = shellStream.ExitStatus;
         }
         
         return exitStatus;
@@ -314,6 +324,6 @@ internal class RemoteSSHMachine : BaseMachine
 
     public override string GetSymbolicLink(string remotePath)
     {
-        return _sftpClient.GetSymbolicLink(remotePath).FullName;
+        return ExecuteCommand("readlink -f " + QuoteUnix(remotePath)).TrimEnd('\n');
     }
 }

@@ -76,6 +76,7 @@ namespace Ralnomex
                     currentToken.Tokens.Add(newToken);
                     tokenStack.Push(currentToken);
                     currentToken = newToken;
+                    continue;
                 }
                 // A closing brace only closes a variable when one is open; at top level "}" stays
                 // literal text.
@@ -86,10 +87,9 @@ namespace Ralnomex
                         skipRegex(endVariable);
                         dump();
                         currentToken = tokenStack.Pop();
+                        continue;
                     }
                 }
-                // After an opener or closer has been consumed this also takes the following
-                // character literally in the same pass.
                 if (remainingString.Length > 0)
                 {
                     currentLiteral += remainingString[0];

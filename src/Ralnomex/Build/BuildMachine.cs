@@ -666,7 +666,7 @@ namespace Ralnomex.Build
             return false;
         }
 
-        internal async Task Clean(SyncItem[] items)
+        internal async System.Threading.Tasks.Task Clean(SyncItem[] items)
         {
             var connectConfig = Platform.GetConnectProperty("BuildMachine", BuildMachineId, ConfigFilePath);
             if (connectConfig == null)

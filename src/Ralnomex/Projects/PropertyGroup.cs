@@ -18,6 +18,7 @@ namespace Ralnomex.Projects
 
         public PropertyGroup(XNode node) : base(node)
         {
+            _propertyCollection = new MetadataCollection(this);
         }
 
         public bool HasProperty(string property)
