@@ -194,8 +194,13 @@ namespace Ralnomex
 					}
 				}
 
-				log?.Invoke(text);
-				output?.Add(text);
+				// Standard output and error arrive on two threads; the log and the list take one
+				// line at a time.
+				lock (sender)
+				{
+					log?.Invoke(text);
+					output?.Add(text);
+				}
 			}
 
 			// The callback may wrap the command; null or empty from it means the command is run as

@@ -47,7 +47,7 @@ public class ResourceBuilderTests
             <ItemGroup><RalnomexResource Include="ui.qrc;other" /></ItemGroup>
             """;
 
-        var (code, output) = MSBuild(dir, project, "RalnomexPackResources");
+        var (code, output) = MSBuild(dir, project, "-t:RalnomexPackResources");
         Assert.True(code == 0, output);
         var bundle = File.ReadAllBytes(Path.Combine(dir, "bundles", "ui.crcc"));
         var plain = PlainRcc(folder, "MOBILE;AURORA");
@@ -55,7 +55,7 @@ public class ResourceBuilderTests
         Assert.True(bundle.Length >= plain.Length);
         Assert.NotEqual(bundle, File.ReadAllBytes(Path.Combine(dir, "bundles", "other.crcc")));
 
-        (code, output) = MSBuild(dir, project, "RalnomexPackResources");
+        (code, output) = MSBuild(dir, project, "-t:RalnomexPackResources");
         Assert.True(code == 0, output);
         Assert.Equal(bundle, File.ReadAllBytes(Path.Combine(dir, "bundles", "ui.crcc")));
 
@@ -74,7 +74,7 @@ public class ResourceBuilderTests
     public void MissingFolderFailsTheTask()
     {
         var dir = TempDir();
-        var (code, output) = MSBuild(dir, "<ItemGroup><RalnomexResource Include=\"absent\" /></ItemGroup>", "RalnomexPackResources");
+        var (code, output) = MSBuild(dir, "<ItemGroup><RalnomexResource Include=\"absent\" /></ItemGroup>", "-t:RalnomexPackResources");
         Assert.NotEqual(0, code);
         Assert.Contains("Not found resources in: " + Path.Combine(dir, "absent"), output);
     }

@@ -43,13 +43,19 @@ internal static class TestEnvironment
            ?? throw new InvalidOperationException("RALNOMEX_TEST_MACHINES is not set: run the tests with tests/run.sh");
 
     /// <summary>
-    /// Writes a project that imports the targets from toolsDir, and runs its targets.
+    /// Writes a project that imports the targets, from RalnomexTools when a test sets it, and runs
+    /// MSBuild on it with the arguments given.
     /// </summary>
-    internal static (int ExitCode, string Output) MSBuild(string dir, string body, string targets, string? toolsDir = null)
+    internal static (int ExitCode, string Output) MSBuild(string dir, string body, params string[] args)
     {
-        var project = Write(dir, "Test.proj",
-            $"<Project>\n<Import Project=\"{Path.Combine(toolsDir ?? Tools, "Ralnomex.targets")}\" />\n{body}\n</Project>\n");
-        return Run(dir, "dotnet", "msbuild", project, "-nologo", "-nodeReuse:false", "-t:" + targets);
+        var project = Write(dir, "Test.proj", $"""
+            <Project>
+            <PropertyGroup><RalnomexTools Condition="'$(RalnomexTools)' == ''">{Tools}/</RalnomexTools></PropertyGroup>
+            <Import Project="$(RalnomexTools)Ralnomex.targets" />
+            {body}
+            </Project>
+            """);
+        return Run(dir, "dotnet", ["msbuild", project, "-nologo", "-nodeReuse:false", .. args]);
     }
 
     internal static (int ExitCode, string Output) Run(string workingDir, string fileName, params string[] args)

@@ -502,6 +502,7 @@ namespace Ralnomex.Build
 
                 // The RPM lands in OutputPath under its remote file name.
                 Log($"Download: {fileLocal}");
+                Directory.CreateDirectory(OutputPath);
 
                 machine.DownloadFile(fileLocal, rpmFile);
             });
