@@ -5,8 +5,8 @@ using Microsoft.Build.Framework;
 namespace Ralnomex.Build
 {
     /// <summary>
-    /// Fails the build when the Mono library folder can be neither found nor unpacked. A null path
-    /// gives false from Directory.Exists.
+    /// Fails the build, naming the path, when the Mono library folder can be neither found nor
+    /// unpacked.
     /// </summary>
     public class CheckMonoTask : Microsoft.Build.Utilities.Task
     {

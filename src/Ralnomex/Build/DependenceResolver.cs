@@ -21,7 +21,8 @@ namespace Ralnomex.Build
 
         /// <summary>
         /// Returns the mono folder beside the tool's directory, as in &lt;tool dir&gt;/../mono. It
-        /// unpacks mono.pack when the folder is absent and returns null when neither exists.
+        /// unpacks mono.pack when the folder is absent; when neither exists the path is returned
+        /// all the same, for the caller to name.
         /// </summary>
         internal static string GetMonoLibraryPath()
         {
@@ -56,12 +57,7 @@ namespace Ralnomex.Build
                 // Ignore this exception
             }
             
-            if (Directory.Exists(monolibraryPath))
-            {
-                return monolibraryPath;
-            }
-            
-            return null;
+            return monolibraryPath;
         }
 
         /// <summary>
