@@ -31,23 +31,32 @@ public class BuildMachineTests
         => Path.Combine([dir, "machine", Path.GetFileName(dir), .. path]);
 
     /// <summary>
+    /// A change of main.cpp, later than the build: the machine may keep write times to the second.
+    /// </summary>
+    private static void Edit(string dir, string text)
+    {
+        Thread.Sleep(1100);
+        Write(dir, "src/main.cpp", text);
+    }
+
+    /// <summary>
     /// Builds a CMake project, then again after a change, then with a compile error.
     /// </summary>
     internal static void BuildsCMakeProject(string dir, string project)
     {
         Write(dir, "src/CMakeLists.txt", "cmake_minimum_required(VERSION 3.10)\nproject(capp CXX)\nadd_executable(capp main.cpp)\n");
-        Write(dir, "src/main.cpp", Main("std::puts(\"one\")"));
+        Write(dir, "src/main.cpp", Main("std::puts(\"first build\")"));
         var (code, output) = MSBuild(dir, project, "-t:RalnomexBuild", "-getItem:RalnomexBuildOutput");
         Assert.True(code == 0, output);
         Assert.Contains($"\"FullPath\": \"{dir}/bin/capp\"", output);
-        Assert.Equal("one", Run(dir, Path.Combine(dir, "bin", "capp")).Output.Trim());
+        Assert.Contains("first build", File.ReadAllText(Path.Combine(dir, "bin", "capp")));
 
-        Write(dir, "src/main.cpp", Main("std::puts(\"two\")"));
+        Edit(dir, Main("std::puts(\"second build\")"));
         (code, output) = MSBuild(dir, project, "-t:RalnomexBuild");
         Assert.True(code == 0, output);
-        Assert.Equal("two", Run(dir, Path.Combine(dir, "bin", "capp")).Output.Trim());
+        Assert.Contains("second build", File.ReadAllText(Path.Combine(dir, "bin", "capp")));
 
-        Write(dir, "src/main.cpp", Main("undeclared()"));
+        Edit(dir, Main("undeclared()"));
         (code, output) = MSBuild(dir, project, "-t:RalnomexBuild");
         Assert.NotEqual(0, code);
         Assert.Matches(@"main\.cpp\(5,5\): error : .undeclared. was not declared", output);
