@@ -1,0 +1,39 @@
+namespace Ralnomex.Tests;
+
+public class TemplatorTests
+{
+    private record Host(string Address);
+
+    private static readonly Templator Templator = new(new Dictionary<string, object>
+    {
+        { "ProjectName", "app" },
+        { "host", new Host("build.example") },
+        { "greeting", "hello %{ProjectName}" }
+    });
+
+    [Theory]
+    [InlineData("%{ProjectName} on %{host.Address}", "app on build.example")]
+    [InlineData("%{greeting}!", "hello app!")]
+    [InlineData("%{JS: 1 + %{n}}", "42")]
+    [InlineData("%{a}%{b}", "12")]
+    [InlineData("\\{%{a}\\} \\n", "{1} \\n")]
+    [InlineData("[%{missing.part}]", "[]")]
+    public void FillsVariables(string template, string expected)
+    {
+        var locals = new Dictionary<string, object> { { "n", 41 }, { "a", 1 }, { "b", 2 } };
+        Assert.Equal(expected, Templator.Template(template, locals));
+    }
+
+    [Fact]
+    public void KeepsUnknownNamesWhenOnlyFoundAreReplaced()
+    {
+        Assert.Equal("%{name}-%{version} app", Templator.Template("%{name}-%{version} %{ProjectName}", null, true));
+    }
+
+    [Fact]
+    public void ScriptErrorNamesTheScript()
+    {
+        var error = Assert.ThrowsAny<Exception>(() => Templator.Template("%{JS: nothing(%{n}}", new() { { "n", 1 } }));
+        Assert.Contains("in script:\nnothing(1", error.Message);
+    }
+}
