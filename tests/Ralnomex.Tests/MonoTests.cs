@@ -5,16 +5,6 @@ namespace Ralnomex.Tests;
 
 public class MonoTests
 {
-    /// <summary>
-    /// A copy of the tools folder, so that ../mono and ../mono.pack beside it are the test's own.
-    /// </summary>
-    private static string CopyTools(string dir)
-    {
-        var tools = Path.Combine(dir, "tools");
-        CopyDirectory.Copy(Tools, tools, true);
-        return tools + "/";
-    }
-
     [Fact]
     public void CheckMonoFindsTheFolderOrUnpacksIt()
     {

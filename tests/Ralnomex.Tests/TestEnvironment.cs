@@ -36,6 +36,18 @@ internal static class TestEnvironment
     }
 
     /// <summary>
+    /// A copy of the tools and platforms folders, so that ../mono and ../mono.pack beside the
+    /// tools are the test's own.
+    /// </summary>
+    internal static string CopyTools(string dir)
+    {
+        var tools = Path.Combine(dir, "tools");
+        CopyDirectory.Copy(Tools, tools, true);
+        CopyDirectory.Copy(Path.Combine(Root, "out", "platforms"), Path.Combine(dir, "platforms"), true);
+        return tools + "/";
+    }
+
+    /// <summary>
     /// The build machine settings that the test command writes for the services it starts.
     /// </summary>
     internal static string MachinesSettings()
