@@ -182,6 +182,7 @@ namespace Preprocessor
                 return pos < tokens.Count ? tokens[pos++] : throw Error(line, "expression expected");
             }
 
+            // Both sides of || and && are read, so that the whole expression is parsed.
             long Or()
             {
                 long value = And();

@@ -9,14 +9,6 @@ namespace Ralnomex.Tests;
 /// </summary>
 public class RemoteAgentTests
 {
-    private static async Task<IMachine> Connect()
-    {
-        var config = SettingsFile.Find<BuildMachineConfig>(MachinesSettings(), "BuildMachine", "agent")!;
-        var machine = Machines.GetMachine(config);
-        await machine.Connect();
-        return machine;
-    }
-
     [Fact]
     public async Task UploadAndSyncMirrorATree()
     {
@@ -27,7 +19,7 @@ public class RemoteAgentTests
         File.SetLastWriteTime(file, new DateTime(2020, 1, 2, 3, 4, 5));
         Write(local, "obj/skipped.o", "ignored by the rules");
         Write(remote, "leftover.txt", "old");
-        using var machine = await Connect();
+        using var machine = await Connect("agent");
         Assert.Equal(MachineOS.Linux, machine.OS);
 
         Assert.True(await machine.UploadPath(local, remote, new Ignore().Add("obj")));
@@ -46,7 +38,7 @@ public class RemoteAgentTests
     {
         var dir = TempDir();
         Write(dir, "script.sh", $"echo first\necho \"second in {dir}\" >&2\nexit 4\n");
-        using var machine = await Connect();
+        using var machine = await Connect("agent");
         var logged = new List<string>();
 
         Assert.Equal(4, await machine.Execute("script.sh", dir, null, line => logged.Add(line), null, new() { { dir, "<dir>" } }));
@@ -58,7 +50,7 @@ public class RemoteAgentTests
     {
         var dir = TempDir();
         var file = Write(dir, "sub/file.txt", "x");
-        using var machine = await Connect();
+        using var machine = await Connect("agent");
 
         await machine.RemoveFile(file);
         Assert.False(File.Exists(file));

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using Ralnomex.Settings;
 using static Ralnomex.Tests.TestEnvironment;
 
 namespace Ralnomex.Tests;
@@ -10,14 +9,6 @@ namespace Ralnomex.Tests;
 /// </summary>
 public class RemoteSSHTests
 {
-    private static async Task<IMachine> Connect()
-    {
-        var config = SettingsFile.Find<BuildMachineConfig>(MachinesSettings(), "BuildMachine", "ssh")!;
-        var machine = Machines.GetMachine(config);
-        await machine.Connect();
-        return machine;
-    }
-
     [Fact]
     public void CMakeProjectBuildsOverSSH()
     {
@@ -30,7 +21,7 @@ public class RemoteSSHTests
     {
         var dir = TempDir();
         Write(dir, "run.sh", $"echo \"in {dir}\"\nread -p 'Password:' answer\necho\n[ \"$answer\" = secret ] && echo accepted\nexit 3\n");
-        using var machine = await Connect();
+        using var machine = await Connect("ssh");
         var output = new List<string>();
         var logged = new List<string>();
 
@@ -53,7 +44,7 @@ public class RemoteSSHTests
         File.CreateSymbolicLink(Path.Combine(remote, "link.txt"), "a.txt");
         Write(dir, "packed/x.txt", "x");
         ZipFile.CreateFromDirectory(Path.Combine(dir, "packed"), Path.Combine(remote, "data.pack"));
-        using var machine = await Connect();
+        using var machine = await Connect("ssh");
         var local = Path.Combine(dir, "local");
         var ignore = Ignores.GetIgnore(null);
 
@@ -69,7 +60,7 @@ public class RemoteSSHTests
         var dir = TempDir();
         var file = Write(dir, "sub/Found.TXT", "found");
         Write(dir, "sub/inner/more.txt", "more");
-        using var machine = await Connect();
+        using var machine = await Connect("ssh");
 
         Assert.Equal(Environment.GetEnvironmentVariable("HOME"), machine.GetHomePath());
         Assert.Equal(file, machine.FindFile(Path.Combine(dir, "sub"), "*.txt"));

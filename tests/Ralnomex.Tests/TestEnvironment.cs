@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Ralnomex.Settings;
 
 namespace Ralnomex.Tests;
 
@@ -53,6 +54,16 @@ internal static class TestEnvironment
     internal static string MachinesSettings()
         => Environment.GetEnvironmentVariable("RALNOMEX_TEST_MACHINES")
            ?? throw new InvalidOperationException("RALNOMEX_TEST_MACHINES is not set: run the tests with tests/run.sh");
+
+    /// <summary>
+    /// Connects to the machine of that name in the test command's settings.
+    /// </summary>
+    internal static async Task<IMachine> Connect(string name)
+    {
+        var machine = Machines.GetMachine(SettingsFile.Find<BuildMachineConfig>(MachinesSettings(), "BuildMachine", name)!);
+        await machine.Connect();
+        return machine;
+    }
 
     /// <summary>
     /// Writes a project that imports the targets, from RalnomexTools when a test sets it, and runs
