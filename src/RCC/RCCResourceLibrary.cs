@@ -128,9 +128,12 @@ public class RCCResourceLibrary
                 Log("Interpreting " + fn + "\n");
             }
 
-            if (!InterpretResourceFile(file, fn, currentPath, ignoreErrors, errorDevice))
+            using (file)
             {
-                return false;
+                if (!InterpretResourceFile(file, fn, currentPath, ignoreErrors, errorDevice))
+                {
+                    return false;
+                }
             }
         }
         return true;
@@ -174,7 +177,8 @@ public class RCCResourceLibrary
 
         try
         {
-            using XmlReader xml = XmlReader.Create(stream);
+            // Resource files often start with <!DOCTYPE RCC>; the declaration is skipped.
+            using XmlReader xml = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore });
             while (xml.Read())
             {
                 switch (xml.NodeType)
@@ -375,12 +379,12 @@ public class RCCResourceLibrary
                                     fileName += slash;
                                 }
 
-                                // Only the directory's immediate files and subfolders are added.
-                                // Subfolders become empty directory nodes, and their contents are
-                                // not scanned.
-                                foreach (string entry in Directory.GetFiles(absFileName))
+                                // Files of the whole tree are added under their relative paths;
+                                // only an empty subfolder becomes a directory node of its own.
+                                foreach (string entry in Directory.GetFiles(absFileName, "*", SearchOption.AllDirectories))
                                 {
                                     FileInfo file = new(entry);
+                                    string folder = fileName + Path.GetDirectoryName(Path.GetRelativePath(absFileName, entry))!.Replace('\\', '/');
                                     List<RCCFileInfo> infos = GetRCCFileInfos(file, language, country, compressLevel, compressThreshold);
 
                                     if (infos.Count == 0)
@@ -391,15 +395,19 @@ public class RCCResourceLibrary
                                     }
                                     foreach (RCCFileInfo info in infos)
                                     {
-                                        AddFile(fileName, info!);
+                                        AddFile(folder + slash + info.m_name, info!);
                                     }
                                 }
-                                foreach (string entry in Directory.GetDirectories(absFileName))
+                                foreach (string entry in Directory.GetDirectories(absFileName, "*", SearchOption.AllDirectories))
                                 {
+                                    if (Directory.EnumerateFileSystemEntries(entry).Any())
+                                    {
+                                        continue;
+                                    }
                                     DirectoryInfo dir = new(entry);
                                     RCCFileInfo info = new(dir.Name, dir.FullName, language, country, RCCFileInfo.Flags.Directory,
                                                             compressLevel, compressThreshold);
-                                    AddFile(fileName, info);
+                                    AddFile(fileName + Path.GetRelativePath(absFileName, entry).Replace('\\', '/'), info);
                                 }
                             }
                             break;

@@ -33,8 +33,8 @@ public class RCCTests
     private static readonly byte[] Stored = Enumerable.Range(0, 700).Select(i => (byte)(i * 7919 % 251)).ToArray();
 
     /// <summary>
-    /// Two qresource elements, one with no prefix, an alias, a directory and a file kept
-    /// uncompressed by its threshold.
+    /// A document type, two qresource elements, one with no prefix, an alias, a directory with
+    /// a subfolder and a file kept uncompressed by its threshold.
     /// </summary>
     private static string WriteQrc(string dir)
     {
@@ -42,7 +42,9 @@ public class RCCTests
         File.WriteAllBytes(Path.Combine(dir, "b.bin"), Stored);
         Write(dir, "c.txt", "aliased");
         Write(dir, "d/e.txt", "in a directory");
+        Write(dir, "d/f/g.txt", "in a subfolder");
         return Write(dir, "test.qrc", """
+            <!DOCTYPE RCC>
             <RCC>
               <qresource prefix="/p">
                 <file>a.txt</file>
@@ -69,6 +71,7 @@ public class RCCTests
         Assert.Equal(Stored, files[":/p/b.bin"]);
         Assert.Equal("aliased"u8.ToArray(), files[":/renamed.txt"]);
         Assert.Equal("in a directory"u8.ToArray(), files[":/d/e.txt"]);
+        Assert.Equal("in a subfolder"u8.ToArray(), files[":/d/f/g.txt"]);
         Assert.DoesNotContain(":/c.txt", files.Keys);
     }
 
