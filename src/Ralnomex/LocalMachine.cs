@@ -107,8 +107,7 @@ namespace Ralnomex
 		/// </summary>
 		public void StopExecute()
 		{
-			Process? process = _process;
-			_process = null;
+			Process? process = Interlocked.Exchange(ref _process, null);
 			if (process != null)
 			{
 				if(OS == MachineOS.Windows)
@@ -214,13 +213,19 @@ namespace Ralnomex
 			ProcessStartInfo info = new ProcessStartInfo
 			{
 				FileName = OS == Ralnomex.MachineOS.Windows ? "cmd.exe" : "bash", 
-				Arguments = OS == Ralnomex.MachineOS.Windows ? ("/c \"" + executeCommand + "\"") : ("-c \"" + executeCommand + "\""),
+				Arguments = OS == Ralnomex.MachineOS.Windows ? ("/c \"" + executeCommand + "\"") : "",
 				WorkingDirectory = workingPath,
 				RedirectStandardOutput = true,
 				RedirectStandardError = true,
 				StandardOutputEncoding = Encoding.UTF8,
 				StandardErrorEncoding = Encoding.UTF8
 			};
+			// bash takes the command as one argument, quotes and all.
+			if (OS != Ralnomex.MachineOS.Windows)
+			{
+				info.ArgumentList.Add("-c");
+				info.ArgumentList.Add(executeCommand);
+			}
 			Int32 exitCode = 0;
 
 			using Process? proc = _process = Process.Start(info);
@@ -233,20 +238,20 @@ namespace Ralnomex
 			try
 			{
 				// Handlers must be attached before BeginOutputReadLine, or early lines are missed.
-				_process.OutputDataReceived += OutputHandler;
-				_process.ErrorDataReceived += OutputHandler;
+				proc!.OutputDataReceived += OutputHandler;
+				proc.ErrorDataReceived += OutputHandler;
 
-				_process.BeginOutputReadLine();
-				_process.BeginErrorReadLine();
+				proc.BeginOutputReadLine();
+				proc.BeginErrorReadLine();
 
-				_process.WaitForExit();
-				// StopExecute can set _process to null on another thread while WaitForExit blocks.
-				if (_process != null)
+				proc.WaitForExit();
+				// StopExecute can set _process to null on another thread at any time; whichever
+				// of the two clears it first decides the result.
+				if (Interlocked.Exchange(ref _process, null) != null)
 				{
-					exitCode = _process.ExitCode;
-					_process.OutputDataReceived -= OutputHandler;
-					_process.ErrorDataReceived -= OutputHandler;
-					_process = null;
+					exitCode = proc.ExitCode;
+					proc.OutputDataReceived -= OutputHandler;
+					proc.ErrorDataReceived -= OutputHandler;
 				}
 				else
 				{

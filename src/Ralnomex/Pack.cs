@@ -39,6 +39,11 @@ public static class Pack
                     fileName = fileName.Replace('\\', '/');
                 }
                 var fileTo = PathCombine.Combine(directory, fileName);
+                // Entries and link targets stay inside the folder that the pack unpacks to.
+                if (!IsInside(directory, fileTo))
+                {
+                    throw new IOException("Entry outside the folder: " + entry.FullName);
+                }
                 
                 if (entry.Length == 0)
                 {
@@ -59,6 +64,10 @@ public static class Pack
                         if (OperatingSystem.IsWindows())
                         {
                             target = target.Replace('/', '\\');
+                        }
+                        if (!IsInside(directory, Path.GetFullPath(target, Path.GetDirectoryName(fileTo)!)))
+                        {
+                            throw new IOException("Link outside the folder: " + entry.FullName);
                         }
                         if (File.Exists(fileTo))
                         {
@@ -86,5 +95,10 @@ public static class Pack
                 Console.WriteLine("Error: " + e.Message);
             }
         }
+    }
+
+    private static bool IsInside(string directory, string path)
+    {
+        return Path.GetFullPath(path).StartsWith(Path.GetFullPath(directory) + Path.DirectorySeparatorChar);
     }
 }

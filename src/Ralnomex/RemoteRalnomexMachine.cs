@@ -200,6 +200,7 @@ namespace Ralnomex
                                 line = line.Replace( item.Key, item.Value );
 
                         log?.Invoke( line );
+                        output?.Add( line );
                     }
                 }
             }

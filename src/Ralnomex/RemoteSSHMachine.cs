@@ -75,7 +75,7 @@ internal class RemoteSSHMachine : BaseMachine
 
     public override async Task UploadFile(string localPath, string remotePath)
     {
-        using (var stream = new FileStream(localPath, FileMode.Open))
+        using (var stream = new FileStream(localPath, FileMode.Open, FileAccess.Read))
         {
             _sftpClient.UploadFile(stream, remotePath);
         }

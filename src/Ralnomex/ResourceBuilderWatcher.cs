@@ -90,7 +90,17 @@ namespace Ralnomex
             {
                 LogMessage = (text) => Console.WriteLine(text)
             };
-            var data = builder.MakeCRCC(path, name);
+            Byte[]? data;
+            try
+            {
+                data = builder.MakeCRCC(path, name);
+            }
+            catch
+            {
+                // A failed build frees the semaphore, so the next change builds again.
+                _semaphore.Release();
+                throw;
+            }
             if (data != null && _changeAction != null)
             {
                 // The semaphore is released only after the upload callback ends, so rebuilds stay

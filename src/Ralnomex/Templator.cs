@@ -96,10 +96,9 @@ namespace Ralnomex
                     skip();
                 }
             }
-            // Returns the root group; variables left unclosed are dropped from the result along
-            // with their text.
+            // Returns the root group; a variable left unclosed ends with the text.
             dump();
-            return currentToken;
+            return tokenStack.Count > 0 ? tokenStack.Last() : currentToken;
 
             void skip(Int32 length = 1)
             {
@@ -177,7 +176,7 @@ namespace Ralnomex
         private String GetValue(Object obj, List<String> paths)
         {
             // try find variable
-            if (paths.Count > 0)
+            if (paths.Count > 0 && obj != null)
             {
                 var varName = paths.First();
                 paths.RemoveAt(0);
@@ -251,9 +250,8 @@ namespace Ralnomex
                             {
                                 if (replaceOnlyFound)
                                 {
-                                    // With replaceOnlyFound an unknown variable is kept, but only
-                                    // its first name segment: "%{a.b}" becomes "%{a}".
-                                    return "%{" + varName + "}";
+                                    // With replaceOnlyFound an unknown variable is kept whole.
+                                    return "%{" + applyTokens.Text + "}";
                                 }
                             }
                         }

@@ -115,6 +115,15 @@ public class BuildMachineTests
     }
 
     [Fact]
+    public async Task LocalExecuteTakesTheCommandAsWritten()
+    {
+        using var machine = Machines.GetMachine(new ConnectConfig { Type = MachineType.Local });
+        var output = new List<string>();
+        Assert.Equal(0, await machine.Execute("echo \"two  spaces\" 'and \"quotes\"'", TempDir(), output));
+        Assert.Equal(["two  spaces and \"quotes\""], output);
+    }
+
+    [Fact]
     public void PublishBuildsSignsAndBringsTheRpm()
     {
         var dir = TempDir();
@@ -153,6 +162,7 @@ public class BuildMachineTests
 
         (code, output) = MSBuild(dir, Project(dir, LocalSettings(dir), "local", signing + "<RalnomexSignKeyPassphrase>wrong</RalnomexSignKeyPassphrase>"), "-t:RalnomexBuild");
         Assert.Contains("the key does not open with its passphrase", output);
+        Assert.NotEqual(0, code);
     }
 
     [Fact]

@@ -10,7 +10,7 @@ public class NativeLibraryTests
         foreach (var file in new[]
                  {
                      "aurora/1.0/x86_64/old.so", "aurora/2.0/x86_64/picked.so", "aurora/2.0/x86_64/sub/data.bin", "aurora/2.5/x86_64/new.so",
-                     "ios/1.0/Shared.xcframework/Info.plist", "ios/1.0/arm64/Lib.framework/Lib",
+                     "ios/1.0/Shared.xcframework/Info.plist", "ios/1.0/Shared.xcframework/ios-arm64/Shared.framework/Shared", "ios/1.0/arm64/Lib.framework/Lib",
                      "macos/1.0/arm64/libplugin.dylib",
                      "android/1.0/shared.aar", "android/1.0/arm64/lib.jar", "android/1.0/arm64/ignored.txt"
                  })
@@ -20,7 +20,7 @@ public class NativeLibraryTests
 
     [Theory]
     [InlineData("Aurora", "2.1", "x86_64", "Content", "picked.so=|sub/data.bin=")]
-    [InlineData("iOS", "1.0", "arm64", "Content", "Shared.xcframework/Info.plist=AppleFramework|Lib.framework/Lib=AppleFramework")]
+    [InlineData("iOS", "1.0", "arm64", "Content", "Shared.xcframework/Info.plist=AppleFramework|Shared.xcframework/ios-arm64/Shared.framework/Shared=AppleFramework|Lib.framework/Lib=AppleFramework")]
     [InlineData("macOS", "1.5", "arm64", "Content", "libplugin.dylib=PluginLibrary")]
     [InlineData("Android", "1.0", "arm64", "AndroidLibrary", "shared.aar=|lib.jar=")]
     public void PicksTheFilesOfTheHighestVersionNotAbove(string platform, string version, string target, string itemType, string expected)

@@ -40,9 +40,11 @@ public class RemoteAgentTests
         Write(dir, "script.sh", $"echo first\necho \"second in {dir}\" >&2\nexit 4\n");
         using var machine = await Connect("agent");
         var logged = new List<string>();
+        var output = new List<string>();
 
-        Assert.Equal(4, await machine.Execute("script.sh", dir, null, line => logged.Add(line), null, new() { { dir, "<dir>" } }));
+        Assert.Equal(4, await machine.Execute("script.sh", dir, output, line => logged.Add(line), null, new() { { dir, "<dir>" } }));
         Assert.Equal(["first", "second in <dir>"], logged.Order());
+        Assert.Equal(logged, output);
     }
 
     [Fact]

@@ -67,6 +67,9 @@ public class RemoteSSHTests
         Assert.Null(machine.FindFile(Path.Combine(dir, "sub"), "*.cpp"));
         machine.MakeExecute(file);
         Assert.True(File.GetUnixFileMode(file).HasFlag(UnixFileMode.UserExecute));
+        // A file that opens for reading only, whoever reads it.
+        await machine.UploadFile("/sys/devices/system/cpu/online", Path.Combine(dir, "online"));
+        Assert.Equal(File.ReadAllText("/sys/devices/system/cpu/online"), File.ReadAllText(Path.Combine(dir, "online")));
         await machine.RemoveFile(file);
         Assert.False(File.Exists(file));
         await machine.RemoveDir(Path.Combine(dir, "sub"));

@@ -71,6 +71,31 @@ public class ResourceBuilderTests
     }
 
     [Fact]
+    public void WatcherBuildsAgainAfterAFailedBuild()
+    {
+        var dir = TempDir();
+        Write(dir, "files/Main.qml", "Item {}\n");
+        var folder = Path.Combine(dir, "ui.qrc");
+        File.CreateSymbolicLink(folder, "files");
+        var built = new TaskCompletionSource<string>();
+        var watcher = new ResourceBuilderWatcher();
+        watcher.Start([folder], null, (name, data) => Task.FromResult(built.TrySetResult(name)));
+        try
+        {
+            // The watched folder is gone for one build, then back.
+            File.Delete(folder);
+            Assert.Throws<DirectoryNotFoundException>(() => watcher.Change());
+            File.CreateSymbolicLink(folder, "files");
+            watcher.Change();
+            Assert.True(built.Task.Wait(10000));
+        }
+        finally
+        {
+            watcher.Stop();
+        }
+    }
+
+    [Fact]
     public void MissingFolderFailsTheTask()
     {
         var dir = TempDir();

@@ -8,6 +8,7 @@ public class TemplatorTests
     {
         { "ProjectName", "app" },
         { "host", new Host("build.example") },
+        { "nohost", new Host(null!) },
         { "greeting", "hello %{ProjectName}" }
     });
 
@@ -18,6 +19,7 @@ public class TemplatorTests
     [InlineData("%{a}%{b}", "12")]
     [InlineData("\\{%{a}\\} \\n", "{1} \\n")]
     [InlineData("[%{missing.part}]", "[]")]
+    [InlineData("[%{nohost.Address.Length}]", "[]")]
     public void FillsVariables(string template, string expected)
     {
         var locals = new Dictionary<string, object> { { "n", 41 }, { "a", 1 }, { "b", 2 } };
@@ -27,7 +29,7 @@ public class TemplatorTests
     [Fact]
     public void KeepsUnknownNamesWhenOnlyFoundAreReplaced()
     {
-        Assert.Equal("%{name}-%{version} app", Templator.Template("%{name}-%{version} %{ProjectName}", null, true));
+        Assert.Equal("%{name}-%{version} app %{rpm.dist}", Templator.Template("%{name}-%{version} %{ProjectName} %{rpm.dist}", null, true));
     }
 
     [Fact]

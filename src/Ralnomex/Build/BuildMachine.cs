@@ -455,8 +455,8 @@ namespace Ralnomex.Build
                 var remoteCertPath = machine.Combine(remotePath, "cert.pem");
                 var remoteKeyPath = machine.Combine(remotePath, "key.pem");
 
-                machine.UploadFile(certFilePath, remoteCertPath);
-                machine.UploadFile(keyFilePath, remoteKeyPath);
+                machine.UploadFile(certFilePath, remoteCertPath).GetAwaiter().GetResult();
+                machine.UploadFile(keyFilePath, remoteKeyPath).GetAwaiter().GetResult();
 
                 // This overwrites the captured template, so the action must run only once per
                 // call.
@@ -476,7 +476,7 @@ namespace Ralnomex.Build
 
                 machine.MakeExecute(signScriptPath);
 
-                machine.ExecuteScript(signScriptName, remotePath, password, null, this.LogAction!, null, (command, workignPath) =>
+                var code = machine.ExecuteScript(signScriptName, remotePath, password, null, this.LogAction!, null, (command, workignPath) =>
                 {
                     var diagnosticScript = Template(Platform.GetScript("ExecuteScript")!, new Dictionary<string, object>
                         {
@@ -485,12 +485,15 @@ namespace Ralnomex.Build
                         }, false);
 
                     return diagnosticScript!;
-                });
+                }).GetAwaiter().GetResult();
 
-                machine.RemoveFile(signScriptPath);
+                machine.RemoveFile(signScriptPath).GetAwaiter().GetResult();
 
-                machine.RemoveFile(remoteCertPath);
-                machine.RemoveFile(remoteKeyPath);
+                machine.RemoveFile(remoteCertPath).GetAwaiter().GetResult();
+                machine.RemoveFile(remoteKeyPath).GetAwaiter().GetResult();
+
+                if (code != 0)
+                    throw new Exception($"Sign error: {code}");
             });
         }
 
@@ -504,7 +507,7 @@ namespace Ralnomex.Build
                 Log($"Download: {fileLocal}");
                 Directory.CreateDirectory(OutputPath);
 
-                machine.DownloadFile(fileLocal, rpmFile);
+                machine.DownloadFile(fileLocal, rpmFile).GetAwaiter().GetResult();
             });
         }
 
@@ -519,7 +522,7 @@ namespace Ralnomex.Build
                 var info = machine.DownloadInfo(localPath, remotePath, ignore, null, null);
                 if (info != null)
                 {
-                    machine.Download(localPath, info, ignore, Array.Empty<string>(), progress);
+                    machine.Download(localPath, info, ignore, Array.Empty<string>(), progress).GetAwaiter().GetResult();
 
                     DownloadInfoToTaskItems(localPath, info, outputs);
                 }

@@ -106,6 +106,7 @@ namespace Ralnomex.Build
             }
 
             var assembly = AssemblyDef.Load(filePath);
+            using var module = assembly.ManifestModule;
             
             var version = assembly.Version;
             var publicKeyTokenText = GetPublicKeyToken(assembly);
@@ -207,6 +208,7 @@ namespace Ralnomex.Build
                     foreach (var findPath in files)
                     {
                         var assemblyFind = AssemblyDef.Load(findPath);
+                        using var moduleFind = assemblyFind.ManifestModule;
                         var version1 = assemblyFind.Version.ToString();
                         
                         // Only the public key token must match. The version is not compared.
@@ -221,11 +223,11 @@ namespace Ralnomex.Build
 
                 if (assemblyDef == null)
                 {
-                    // Fallback: the first referenced path containing the file name as a substring
-                    // is used. The checks below still apply to it.
+                    // Fallback: the first referenced path with that file name is used. The checks
+                    // below still apply to it.
                     foreach (var path2 in ReferencedAssemblies)
                     {
-                        if (path2.Contains(file))
+                        if (Path.GetFileName(path2) == file)
                         {
                             assemblyDef = AssemblyDef.Load(path2);
                             File.Copy(path2, destPath);
@@ -240,6 +242,7 @@ namespace Ralnomex.Build
                 throw new Exception("Not found: " + destPath);
             }
 
+            using var moduleDef = assemblyDef.ManifestModule;
             var nameText = assemblyDef.Name;
             var versionText = assemblyDef.Version.ToString();
             var publicKeyTokenText = GetPublicKeyToken(assemblyDef);

@@ -177,7 +177,7 @@ namespace Ralnomex.Build
                     
                     foreach (var d in dirs)
                     {
-                        items.AddRange(Directory.GetFiles(d, "*.*", searchOption));
+                        items.AddRange(Directory.GetFiles(d, "*.*", SearchOption.AllDirectories));
                     }
 
                     files = items.ToArray();
