@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace GenericProtocol
 {
     /// <summary>
-    /// The default port 15000 equals Constants.DiscoveryPort, so the two must change together.
+    /// Both calls default to Constants.DiscoveryPort.
     /// </summary>
     public interface INetworkDiscovery
     {
@@ -12,11 +12,11 @@ namespace GenericProtocol
         /// Discover all BusyBox Servers in network
         /// </summary>
         /// <param name="port">Expected port of servers</param>
-        Task<IDiscoveryResult> Discover(int port = 15000);
+        Task<IDiscoveryResult> Discover(int port = Implementation.Constants.DiscoveryPort);
 
         /// <summary>
         /// Host service that responses for Client search requests
         /// </summary>
-        void Host(IPAddress networkIp, int port = 15000);
+        void Host(IPAddress networkIp, int port = Implementation.Constants.DiscoveryPort);
     }
 }

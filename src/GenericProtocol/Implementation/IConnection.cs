@@ -26,7 +26,7 @@ namespace GenericProtocol.Implementation
         internal const int PingDelay = 5000;
         internal const int ReconnectInterval = 500;
         /// <summary>
-        /// This matches the default port of INetworkDiscovery's Discover and Host.
+        /// The default port of INetworkDiscovery's Discover and Host.
         /// </summary>
         internal const int DiscoveryPort = 15000;
     }
