@@ -1,5 +1,3 @@
-using RCC;
-
 namespace Preprocessor
 {
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Ralnomex.Build;
 using System.Threading.Tasks;
 using Microsoft.Build.Framework;
 

@@ -1,5 +1,4 @@
 using System.IO;
-using Ralnomex.Build;
 using Microsoft.Build.Framework;
 
 namespace Ralnomex.Build

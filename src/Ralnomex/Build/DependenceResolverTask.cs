@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Ralnomex.Build;
 using Microsoft.Build.Framework;
 
 namespace Ralnomex.Build
