@@ -395,7 +395,7 @@ public class RCCResourceLibrary
                                     }
                                     foreach (RCCFileInfo info in infos)
                                     {
-                                        AddFile(folder + slash + info.m_name, info!);
+                                        AddFile(folder + slash + info.m_name, info);
                                     }
                                 }
                                 foreach (string entry in Directory.GetDirectories(absFileName, "*", SearchOption.AllDirectories))
@@ -470,9 +470,7 @@ public class RCCResourceLibrary
             files = Loader.Load(fileInfo.FullName);
         }
 
-        Dictionary<string, byte[]> final = files;
-
-        infos.AddRange(final.Select(item => new RCCFileInfo(Path.GetFileName(item.Key), item.Key,
+        infos.AddRange(files.Select(item => new RCCFileInfo(Path.GetFileName(item.Key), item.Key,
                                             language, country,
                                            RCCFileInfo.Flags.NoFlags,
                                            compressLevel,
@@ -507,8 +505,8 @@ public class RCCResourceLibrary
 
             // Lookup by name takes the first existing node with that name. A directory is only
             // created when none exists.
-            RCCFileInfo? tmp = parent.m_children.Get(nodeName).FirstOrDefault();
-            if (tmp == null)
+            RCCFileInfo? existing = parent.m_children.Get(nodeName).FirstOrDefault();
+            if (existing == null)
             {
                 RCCFileInfo s = new(nodeName, null,
                                     QLocale.Language.C,
@@ -522,7 +520,7 @@ public class RCCResourceLibrary
             }
             else
             {
-                parent = tmp;
+                parent = existing;
             }
         }
 
@@ -568,7 +566,7 @@ public class RCCResourceLibrary
                 RCCFileInfo child = pair.Value;
                 if (child.m_flags.HasFlag(RCCFileInfo.Flags.Directory))
                 {
-                    pending.Push((RCCFileInfo)child);
+                    pending.Push(child);
                 }
                 else
                 {
@@ -584,10 +582,10 @@ public class RCCResourceLibrary
     /// This is used to determine which file to open
     /// if the resource system is not used for file access.
     /// </summary>
-    private static void ResourceDataFileMapRecursion(RCCFileInfo m_root, string path, Dictionary<string, string> m)
+    private static void ResourceDataFileMapRecursion(RCCFileInfo root, string path, Dictionary<string, string> m)
     {
         char slash = '/';
-        foreach (KeyValuePair<string, RCCFileInfo> pair in m_root.m_children)
+        foreach (KeyValuePair<string, RCCFileInfo> pair in root.m_children)
         {
             RCCFileInfo child = pair.Value;
             string newPath = path + slash + child.m_name;
@@ -860,7 +858,7 @@ public class RCCResourceLibrary
         {
             // Unlike the tree writer, a directory is pushed before its own name is written, and
             // the name is still written.
-            RCCFileInfo? next = pending.Pop();
+            RCCFileInfo next = pending.Pop();
             foreach (KeyValuePair<string, RCCFileInfo> pair in next.m_children)
             {
                 RCCFileInfo child = pair.Value;
@@ -947,7 +945,7 @@ public class RCCResourceLibrary
                 child.WriteDataInfo(this);
                 if (child.m_flags.HasFlag(RCCFileInfo.Flags.Directory))
                 {
-                    pending.Push((RCCFileInfo)child);
+                    pending.Push(child);
                 }
             }
         }
@@ -1085,27 +1083,26 @@ public class RCCResourceLibrary
             // and names offsets are known. Each field is written big-endian. The version field is
             // set to 1 here, although the header initially wrote 0.
             int pos = 4; // past the magic
-            List<byte>? p = m_out;
             /* version */
-            p[pos++] = (byte)0;
-            p[pos++] = (byte)0;
-            p[pos++] = (byte)0;
-            p[pos++] = (byte)1;
+            m_out[pos++] = 0;
+            m_out[pos++] = 0;
+            m_out[pos++] = 0;
+            m_out[pos++] = 1;
             /* tree */
-            p[pos++] = (byte)((m_treeOffset >> 24) & 0xFF);
-            p[pos++] = (byte)((m_treeOffset >> 16) & 0xFF);
-            p[pos++] = (byte)((m_treeOffset >> 8) & 0xFF);
-            p[pos++] = (byte)((m_treeOffset >> 0) & 0xFF);
+            m_out[pos++] = (byte)((m_treeOffset >> 24) & 0xFF);
+            m_out[pos++] = (byte)((m_treeOffset >> 16) & 0xFF);
+            m_out[pos++] = (byte)((m_treeOffset >> 8) & 0xFF);
+            m_out[pos++] = (byte)((m_treeOffset >> 0) & 0xFF);
             /* data */
-            p[pos++] = (byte)((m_dataOffset >> 24) & 0xFF);
-            p[pos++] = (byte)((m_dataOffset >> 16) & 0xFF);
-            p[pos++] = (byte)((m_dataOffset >> 8) & 0xFF);
-            p[pos++] = (byte)((m_dataOffset >> 0) & 0xFF);
+            m_out[pos++] = (byte)((m_dataOffset >> 24) & 0xFF);
+            m_out[pos++] = (byte)((m_dataOffset >> 16) & 0xFF);
+            m_out[pos++] = (byte)((m_dataOffset >> 8) & 0xFF);
+            m_out[pos++] = (byte)((m_dataOffset >> 0) & 0xFF);
             /* names */
-            p[pos++] = (byte)((m_namesOffset >> 24) & 0xFF);
-            p[pos++] = (byte)((m_namesOffset >> 16) & 0xFF);
-            p[pos++] = (byte)((m_namesOffset >> 8) & 0xFF);
-            p[pos++] = (byte)((m_namesOffset >> 0) & 0xFF);
+            m_out[pos++] = (byte)((m_namesOffset >> 24) & 0xFF);
+            m_out[pos++] = (byte)((m_namesOffset >> 16) & 0xFF);
+            m_out[pos++] = (byte)((m_namesOffset >> 8) & 0xFF);
+            m_out[pos++] = (byte)((m_namesOffset >> 0) & 0xFF);
         }
 
         return true;
@@ -1162,8 +1159,7 @@ public class RCCResourceLibrary
     internal void WriteString(string s)
     {
         // Strings are encoded as ASCII, so any non-ASCII character comes out as '?'.
-        var tmp = Encoding.ASCII.GetBytes(s).ToList();
-        m_out.AddRange(tmp);
+        m_out.AddRange(Encoding.ASCII.GetBytes(s));
     }
 
     internal void WriteByteArray(byte[] other)
@@ -1178,21 +1174,21 @@ public class RCCResourceLibrary
         }
     }
 
-    internal void WriteHex(int tmp)
+    internal void WriteHex(int value)
     {
         char[] hexstr = ['0', '1', '2', '3', '4', '5', '6', '7', '8', '9', 'a', 'b', 'c', 'd', 'e', 'f'];
         WriteChar('0');
         WriteChar('x');
 
         // Values below 16 produce a single digit, for example 0x5 rather than 0x05.
-        if (tmp < 16)
+        if (value < 16)
         {
-            WriteChar(hexstr[tmp]);
+            WriteChar(hexstr[value]);
         }
         else
         {
-            WriteChar(hexstr[tmp >> 4]);
-            WriteChar(hexstr[tmp & 0x0f]);
+            WriteChar(hexstr[value >> 4]);
+            WriteChar(hexstr[value & 0x0f]);
         }
         WriteChar(',');
     }
