@@ -147,7 +147,7 @@ namespace Ralnomex.Build
             var properties = connectConfig.Properties;
             _templator?.AddProperties(properties);
 
-            var machine = Machines.GetMachine(connectConfig!);
+            var machine = Machines.GetMachine(connectConfig);
             if (machine == null)
                 throw new Exception($"Not found BuildMachine: {BuildMachineId}");
 
@@ -160,11 +160,11 @@ namespace Ralnomex.Build
 
             // Only items at the project root (an empty split destination path) decide whether this
             // is a qmake or CMake project. A nested .pro or CMakeLists.txt does not count.
-            var exceptRoot = items.Where(item => item.SplitDestinationPath.Length == 0);
-            var isPROFile = exceptRoot.Any(item => item.DestinationPath.EndsWith(".pro", StringComparison.OrdinalIgnoreCase));
-            var isCMakeFile = exceptRoot.Any(item => item.DestinationPath.Equals("CMakeLists.txt", StringComparison.OrdinalIgnoreCase));
+            var rootItems = items.Where(item => item.SplitDestinationPath.Length == 0);
+            var isPROFile = rootItems.Any(item => item.DestinationPath.EndsWith(".pro", StringComparison.OrdinalIgnoreCase));
+            var isCMakeFile = rootItems.Any(item => item.DestinationPath.Equals("CMakeLists.txt", StringComparison.OrdinalIgnoreCase));
             var ralnomexPlatform = Platform.Id.ToLower();
-            var ralnomexPlatformTarger = PlatformTarget.ToLower();
+            var ralnomexPlatformTarget = PlatformTarget.ToLower();
             var ralnomexPlatformVersion = PlatformVersion.Version.ToLower();
             var config = Configuration.ToLower();
 
@@ -178,7 +178,7 @@ namespace Ralnomex.Build
 
                 // ------------------------------------------------------ Upload
 
-                var projectsPath = connectConfig!.ProjectsPath;
+                var projectsPath = connectConfig.ProjectsPath;
                 var remotePath = machine.GetRemotePath(projectsPath, ProjectName);
 
                 await ExecuteActionAsync("Upload", ProjectName!, async () =>
@@ -217,8 +217,8 @@ namespace Ralnomex.Build
                     {
                         if (IsPublish)
                         {
-                            // add stub scirpt
-                            var stubScript = PathCombine.Combine(PlatformsPath, [ralnomexPlatform, "application", "stub", ralnomexPlatformVersion, ralnomexPlatformTarger, "ralnomex"]);
+                            // add stub script
+                            var stubScript = PathCombine.Combine(PlatformsPath, [ralnomexPlatform, "application", "stub", ralnomexPlatformVersion, ralnomexPlatformTarget, "ralnomex"]);
                             if (File.Exists(stubScript))
                             {
                                 await machine.UploadFile(stubScript, machine.Combine(remotePath, ProjectName!));
@@ -238,7 +238,7 @@ namespace Ralnomex.Build
 
                     var localBuildScript = new List<string>();
 
-                    var auroraTarget = $"AuroraOS-{ralnomexPlatformVersion}-{ralnomexPlatformTarger}";
+                    var auroraTarget = $"AuroraOS-{ralnomexPlatformVersion}-{ralnomexPlatformTarget}";
 
                     var localProperty = new Dictionary<string, object>()
                     {
@@ -264,7 +264,7 @@ namespace Ralnomex.Build
                         var scripts = BuildScripts.Split(" ", StringSplitOptions.RemoveEmptyEntries);
 
                         localBuildScript.Add($"export RALNOMEX_PLATFORM={ralnomexPlatform}");
-                        localBuildScript.Add($"export RALNOMEX_PLATFORM_TARGET={ralnomexPlatformTarger}");
+                        localBuildScript.Add($"export RALNOMEX_PLATFORM_TARGET={ralnomexPlatformTarget}");
                         localBuildScript.Add($"export RALNOMEX_PLATFORM_VERSION={ralnomexPlatformVersion}");
                         localBuildScript.Add($"export RALNOMEX_CONFIG={config}");
 
@@ -302,7 +302,7 @@ namespace Ralnomex.Build
                     {
                         // This must match the output layout injected into CMakeLists.txt (.out/...
                         // there, .build/... here) with the same lowercased segments.
-                        var buildPath = $"{remotePath}/.build/{config}/{ralnomexPlatform}/{ralnomexPlatformVersion}/{ralnomexPlatformTarger}";
+                        var buildPath = $"{remotePath}/.build/{config}/{ralnomexPlatform}/{ralnomexPlatformVersion}/{ralnomexPlatformTarget}";
                         localProperty.Add("_BuildPath", buildPath);
 
                         var script = Platform.GetScript("CMake");
@@ -325,13 +325,11 @@ namespace Ralnomex.Build
 
                     string? diagnosticOutput()
                     {
-                        var diagnosticScript = Template(Platform.GetScript("ExecuteScript")!, new Dictionary<string, object>
+                        return Template(Platform.GetScript("ExecuteScript")!, new Dictionary<string, object>
                         {
                             {"_ScriptName", scriptName },
                             {"_ScriptPath", path }
                         }, false);
-
-                        return diagnosticScript;
                     }
 
                     var localPaths = new Dictionary<string, string>() { { path, WorkingPath } };
@@ -339,7 +337,7 @@ namespace Ralnomex.Build
                     // The remote working path is mapped to the local working directory. The
                     // callback supplies the "ExecuteScript" template text as the diagnostic
                     // command for the run.
-                    var code = await machine.ExecuteScript(scriptName, path, connectConfig.Password, localRunlines, LogAction!, localPaths, (command, workignPath) => diagnosticOutput());
+                    var code = await machine.ExecuteScript(scriptName, path, connectConfig.Password, localRunlines, LogAction!, localPaths, (command, workingPath) => diagnosticOutput());
 
                     // The generated script is removed before the result is inspected, so it is
                     // gone whether or not the build failed.
@@ -348,13 +346,13 @@ namespace Ralnomex.Build
                     // Several items can share a destination path, matched case-insensitively. The
                     // last one wins, mirroring which source the upload tree ends up holding for
                     // that path.
-                    var localPathsF = items
+                    var sourcePaths = items
                         .GroupBy(i => i.DestinationPath, StringComparer.OrdinalIgnoreCase)
                         .ToDictionary(g => g.Key, g => g.Last().FullPath, StringComparer.OrdinalIgnoreCase);
 
                     // Diagnostics are reported before the exit code is checked, so errors reach
                     // the build log even when the build then throws.
-                    AnalyzeBuildAnswer(WorkingPath, localRunlines, localPathsF);
+                    AnalyzeBuildAnswer(WorkingPath, localRunlines, sourcePaths);
 
                     isBuild = code == 0;
 
@@ -366,7 +364,7 @@ namespace Ralnomex.Build
 
                 // The layout is .out/config/platform/version/target, the same one the qmake and
                 // CMake injections write to.
-                var remoteOut = machine.Combine(remotePath, [".out", config, ralnomexPlatform, ralnomexPlatformVersion, ralnomexPlatformTarger]);
+                var remoteOut = machine.Combine(remotePath, [".out", config, ralnomexPlatform, ralnomexPlatformVersion, ralnomexPlatformTarget]);
 
                 // For an Aurora publish, the found RPM is signed and downloaded instead of the
                 // output tree. If no RPM is found, it falls back to the output tree.
@@ -476,15 +474,13 @@ namespace Ralnomex.Build
 
                 machine.MakeExecute(signScriptPath);
 
-                var code = machine.ExecuteScript(signScriptName, remotePath, password, null, this.LogAction!, null, (command, workignPath) =>
+                var code = machine.ExecuteScript(signScriptName, remotePath, password, null, this.LogAction!, null, (command, workingPath) =>
                 {
-                    var diagnosticScript = Template(Platform.GetScript("ExecuteScript")!, new Dictionary<string, object>
+                    return Template(Platform.GetScript("ExecuteScript")!, new Dictionary<string, object>
                         {
                             {"_ScriptName", signScriptName },
                             {"_ScriptPath", remotePath }
-                        }, false);
-
-                    return diagnosticScript!;
+                        }, false)!;
                 }).GetAwaiter().GetResult();
 
                 machine.RemoveFile(signScriptPath).GetAwaiter().GetResult();
@@ -576,13 +572,13 @@ namespace Ralnomex.Build
         {
             // This strips ANSI escape sequences (ESC, '[', parameters, one final byte in '@'..'~')
             // so that colored compiler output still starts with the plain file location.
-            var tmprg = new Regex("\x1B\\[[^@-~]*[@-~]");
+            var escapeSequence = new Regex("\x1B\\[[^@-~]*[@-~]");
 
             foreach (var line in lines)
             {
-                var lineF = tmprg.Replace(line, "");
+                var plainLine = escapeSequence.Replace(line, "");
 
-                GPlusPlusDiagnostic(workingPath, lineF, paths);
+                GPlusPlusDiagnostic(workingPath, plainLine, paths);
             }
         }
 
@@ -626,19 +622,19 @@ namespace Ralnomex.Build
                     // colon-separated field is non-empty, the path is taken as the second field
                     // and line and column shift by one. "main.cpp:12:5:" gives file main.cpp, line
                     // 12, column 5.
-                    var cor = splits.Length>3 && !string.IsNullOrEmpty(splits[3])?1:0;
+                    var shift = splits.Length>3 && !string.IsNullOrEmpty(splits[3])?1:0;
 
-                    var file = splits[cor];
+                    var file = splits[shift];
 
-                    var line1 = 0;
-                    var line2 = 0;
-                    if (splits.Length>(cor+1))
+                    var lineNumber = 0;
+                    var columnNumber = 0;
+                    if (splits.Length>(shift+1))
                     {
-                        line1 = StrToInt(splits[cor + 1]);
+                        lineNumber = StrToInt(splits[shift + 1]);
                     }
-                    if (splits.Length > (cor + 2))
+                    if (splits.Length > (shift + 2))
                     {
-                        line2 = StrToInt(splits[cor + 2]);
+                        columnNumber = StrToInt(splits[shift + 2]);
                     }
 
                     // A path starting with the directory separator is reported as is. Otherwise
@@ -658,11 +654,11 @@ namespace Ralnomex.Build
 
                     if (isError)
                     {
-                        TaskLog.LogError("", "", "", file, line1, line2, 0, 0, action);
+                        TaskLog.LogError("", "", "", file, lineNumber, columnNumber, 0, 0, action);
                     }
                     else
                     {
-                        TaskLog.LogWarning("", "", "", file, line1, line2, 0, 0, action);
+                        TaskLog.LogWarning("", "", "", file, lineNumber, columnNumber, 0, 0, action);
                     }
                     return true;
                 }
@@ -676,7 +672,7 @@ namespace Ralnomex.Build
             if (connectConfig == null)
                 throw new Exception($"Not found BuildMachine: {BuildMachineId}, in config file: {ConfigFilePath}");
 
-            var machine = Machines.GetMachine(connectConfig!);
+            var machine = Machines.GetMachine(connectConfig);
             if (machine == null)
                 return;
 
@@ -686,7 +682,7 @@ namespace Ralnomex.Build
 
                 await ExecuteActionAsync("Clean", ProjectName!, async () =>
                 {
-                    var projectsPath = connectConfig!.ProjectsPath;
+                    var projectsPath = connectConfig.ProjectsPath;
                     var remotePath = machine.GetRemotePath(projectsPath, ProjectName);
 
                     var progress = new Progress(null, (message) => Log(message));
@@ -745,10 +741,10 @@ namespace Ralnomex.Build
         {
             var config = Configuration.ToLower();
             var ralnomexPlatform = Platform.Id.ToLower();
-            var ralnomexPlatformTarger = PlatformTarget.ToLower();
+            var ralnomexPlatformTarget = PlatformTarget.ToLower();
             var ralnomexPlatformVersion = PlatformVersion.Version.ToLower();
 
-            var outPath = $"{remotePath}/.out/{config}/{ralnomexPlatform}/{ralnomexPlatformVersion}/{ralnomexPlatformTarger}";
+            var outPath = $"{remotePath}/.out/{config}/{ralnomexPlatform}/{ralnomexPlatformVersion}/{ralnomexPlatformTarget}";
 
             var cmakeFileText = File.ReadAllText(localFilePath);
             // The output directories are prepended so the project's own later set() calls can
@@ -757,7 +753,7 @@ namespace Ralnomex.Build
 ## Adding by Ralnomex
 set(RALNOMEX_CONFIG {{config}})
 set(RALNOMEX_PLATFORM {{ralnomexPlatform}})
-set(RALNOMEX_PLATFORM_TARGET {{ralnomexPlatformTarger}})
+set(RALNOMEX_PLATFORM_TARGET {{ralnomexPlatformTarget}})
 set(RALNOMEX_PLATFORM_VERSION {{ralnomexPlatformVersion}})
 set(CMAKE_ARCHIVE_OUTPUT_DIRECTORY {{outPath}})
 set(CMAKE_LIBRARY_OUTPUT_DIRECTORY {{outPath}})
@@ -775,7 +771,7 @@ set(CMAKE_RUNTIME_OUTPUT_DIRECTORY {{outPath}})
         {
             var config = Configuration.ToLower();
             var ralnomexPlatform = Platform.Id.ToLower();
-            var ralnomexPlatformTarger = PlatformTarget.ToLower();
+            var ralnomexPlatformTarget = PlatformTarget.ToLower();
             var ralnomexPlatformVersion = PlatformVersion.Version.ToLower();
 
             var proFileText = File.ReadAllText(localFilePath);
@@ -802,7 +798,7 @@ set(CMAKE_RUNTIME_OUTPUT_DIRECTORY {{outPath}})
                 var moduleRemotePath = machine.Combine(Path.GetDirectoryName(remoteFilePath), [".ralnomex"]);
                 var ignore = Ignores.GetIgnore(null);
 
-                var path = PathCombine.Combine(PlatformsPath, [ralnomexPlatform, "application", "lib", ralnomexPlatformVersion, ralnomexPlatformTarger]);
+                var path = PathCombine.Combine(PlatformsPath, [ralnomexPlatform, "application", "lib", ralnomexPlatformVersion, ralnomexPlatformTarget]);
                 if (Directory.Exists(path))
                 {
                     await machine.UploadPath(path, machine.Combine(moduleRemotePath, ["application", "lib"]), ignore, null, null, null, null);
@@ -843,14 +839,14 @@ include(.ralnomex/application/application.pri)
 
             // This block is prepended, so project settings that follow can override it. DESTDIR
             // and the intermediate directories follow .out and .build per configuration.
-            var proFileRalnomexPlatformtext = $$"""
+            var proFileRalnomexPlatformText = $$"""
 
 ## Adding by Ralnomex
 CONFIG += {{config}}
 DEFINES += {{String.Join(" ", GetDefines())}}
 RALNOMEX_CONFIG += {{config}}
 RALNOMEX_PLATFORM = {{ralnomexPlatform}}
-RALNOMEX_PLATFORM_TARGET = {{ralnomexPlatformTarger}}
+RALNOMEX_PLATFORM_TARGET = {{ralnomexPlatformTarget}}
 RALNOMEX_PLATFORM_VERSION = {{ralnomexPlatformVersion}}
 RALNOMEX_PATH = $$RALNOMEX_PLATFORM/$$RALNOMEX_PLATFORM_VERSION/$$RALNOMEX_PLATFORM_TARGET
 PROJECT_PATH = {{projectPath}}
@@ -876,7 +872,7 @@ CONFIG(release, debug|release) {
 
 """;
 
-            proFileText = proFileRalnomexPlatformtext + proFileText;
+            proFileText = proFileRalnomexPlatformText + proFileText;
 
             machine.WriteAllText(remoteFilePath, proFileText);
 
