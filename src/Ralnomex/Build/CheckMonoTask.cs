@@ -11,11 +11,11 @@ namespace Ralnomex.Build
     {
         public override bool Execute()
         {
-            var monolibraryPath = DependenceResolver.GetMonoLibraryPath();
+            var monoLibraryPath = DependenceResolver.GetMonoLibraryPath();
 
-            if (!Directory.Exists(monolibraryPath))
+            if (!Directory.Exists(monoLibraryPath))
             {
-                Log.LogError("Mono lib not found in " + monolibraryPath);
+                Log.LogError("Mono lib not found in " + monoLibraryPath);
                 return false;
             }
 

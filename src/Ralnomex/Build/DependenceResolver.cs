@@ -16,7 +16,7 @@ namespace Ralnomex.Build
     {
         Action<string> LogMessage { get; set; }
 
-        private List<string> searchPaths;
+        private List<string> _searchPaths;
         private List<string> ReferencedAssemblies { get; set; }
 
         /// <summary>
@@ -34,18 +34,18 @@ namespace Ralnomex.Build
                 return null;
             }
             
-            var monolibraryPath = Path.GetFullPath(PathCombine.Combine(toolPath, "..", "mono"));
+            var monoLibraryPath = Path.GetFullPath(PathCombine.Combine(toolPath, "..", "mono"));
 
-            if (Directory.Exists(monolibraryPath))
+            if (Directory.Exists(monoLibraryPath))
             {
-                return monolibraryPath;
+                return monoLibraryPath;
             }
 
             // Any unpack failure is swallowed. The existence check below decides the result.
             try
             {
                 // Unpack mono lib if it is packed
-                string monoPackPath = monolibraryPath + ".pack";
+                string monoPackPath = monoLibraryPath + ".pack";
                 
                 if (File.Exists(monoPackPath))
                 {
@@ -57,7 +57,7 @@ namespace Ralnomex.Build
                 // Ignore this exception
             }
             
-            return monolibraryPath;
+            return monoLibraryPath;
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace Ralnomex.Build
                 throw new Exception("Mono lib not found in " + monoLibraryPath);
             }
 
-            this.searchPaths = new List<string>()
+            _searchPaths = new List<string>()
             {
                 PathCombine.Combine(monoLibraryPath, "gac"),
                 PathCombine.Combine(monoLibraryPath, "4.5"),
@@ -97,7 +97,7 @@ namespace Ralnomex.Build
         /// </summary>
         public void Resolve(string filePath)
         {
-            var check = new List<string>();
+            var visited = new List<string>();
             var path = Path.GetDirectoryName(filePath);
             
             if (string.IsNullOrEmpty(path))
@@ -121,11 +121,11 @@ namespace Ralnomex.Build
                 foreach (var assemblyRef in refs)
                 {
                     var name = assemblyRef.Name;
-                    var version1 = assemblyRef.Version.ToString();
+                    var referenceVersion = assemblyRef.Version.ToString();
                     // A missing token becomes "", the same form FoundAssembly compares against.
-                    var pk = !assemblyRef.PublicKeyOrToken.IsNullOrEmpty ? assemblyRef.PublicKeyOrToken.ToString() : "";
+                    var referenceToken = !assemblyRef.PublicKeyOrToken.IsNullOrEmpty ? assemblyRef.PublicKeyOrToken.ToString() : "";
 
-                    FoundAssembly(0, path, name, version1, pk, this.searchPaths, check);
+                    FoundAssembly(0, path, name, referenceVersion, referenceToken, _searchPaths, visited);
                 }
             }
         }
@@ -138,7 +138,7 @@ namespace Ralnomex.Build
         {
             List<string> result = new List<string>();
 
-            foreach (var searchPath in this.searchPaths)
+            foreach (var searchPath in _searchPaths)
             {
                 string[] files = Directory.GetFiles(searchPath, name, SearchOption.AllDirectories);
                 
@@ -162,10 +162,10 @@ namespace Ralnomex.Build
         }
 
         /// <summary>
-        /// Recursive step. shift is the log indent and grows by 2 per level. check holds visited
-        /// ids, which also stops reference cycles.
+        /// Recursive step. shift is the log indent and grows by 2 per level. visited holds the ids
+        /// seen, which also stops reference cycles.
         /// </summary>
-        private void FoundAssembly(int shift, string path, string name, string version, string publicKeyToken, List<string> searchPaths, List<string> check)
+        private void FoundAssembly(int shift, string path, string name, string version, string publicKeyToken, List<string> searchPaths, List<string> visited)
         {
             var outputPath = path;
 
@@ -181,14 +181,14 @@ namespace Ralnomex.Build
             var file = name + ".dll";
             var id = $"{name}_{version}_{publicKeyToken}";
 
-            if (check.Contains(id))
+            if (visited.Contains(id))
             {
                 return;
             }
 
             Log($"{new String(' ', shift)}{name}, Version: {version}, PublicKeyToken: {publicKeyToken}");
 
-            check.Add(id);
+            visited.Add(id);
 
             var destPath = PathCombine.Combine(outputPath, file);
             AssemblyDef assemblyDef = null;
@@ -209,8 +209,7 @@ namespace Ralnomex.Build
                     {
                         var assemblyFind = AssemblyDef.Load(findPath);
                         using var moduleFind = assemblyFind.ManifestModule;
-                        var version1 = assemblyFind.Version.ToString();
-                        
+
                         // Only the public key token must match. The version is not compared.
                         if (GetPublicKeyToken(assemblyFind) == publicKeyToken)
                         {
@@ -225,12 +224,12 @@ namespace Ralnomex.Build
                 {
                     // Fallback: the first referenced path with that file name is used. The checks
                     // below still apply to it.
-                    foreach (var path2 in ReferencedAssemblies)
+                    foreach (var referencedPath in ReferencedAssemblies)
                     {
-                        if (Path.GetFileName(path2) == file)
+                        if (Path.GetFileName(referencedPath) == file)
                         {
-                            assemblyDef = AssemblyDef.Load(path2);
-                            File.Copy(path2, destPath);
+                            assemblyDef = AssemblyDef.Load(referencedPath);
+                            File.Copy(referencedPath, destPath);
                             break;
                         }
                     }
@@ -265,13 +264,13 @@ namespace Ralnomex.Build
             {
                 foreach (var assemblyRef in refs)
                 {
-                    var name1 = assemblyRef.Name;
-                    var version1 = assemblyRef.Version.ToString();
-                    var pk = !assemblyRef.PublicKeyOrToken.IsNullOrEmpty ? assemblyRef.PublicKeyOrToken.ToString() : "";
+                    var referenceName = assemblyRef.Name;
+                    var referenceVersion = assemblyRef.Version.ToString();
+                    var referenceToken = !assemblyRef.PublicKeyOrToken.IsNullOrEmpty ? assemblyRef.PublicKeyOrToken.ToString() : "";
 
                     // Children resolve against the original directory, so mscorlib's own
                     // references land beside the file, not in mono/4.5.
-                    FoundAssembly(shift + 2, path, name1, version1, pk, searchPaths, check);
+                    FoundAssembly(shift + 2, path, referenceName, referenceVersion, referenceToken, searchPaths, visited);
                 }
             }
         }
