@@ -38,15 +38,15 @@ namespace Ralnomex
         /// </summary>
         public Dictionary<string, byte[]> Load(string fileName)
         {
-            Dictionary<string, byte[]> datas = new Dictionary<string, byte[]>();
+            Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
             Byte[] data = File.ReadAllBytes(fileName);
 
 
-            var ExtLower = Path.GetExtension(fileName).ToLower();
-            if (ExtLower != ".qml")
+            var extension = Path.GetExtension(fileName).ToLower();
+            if (extension != ".qml")
             {
-                datas.Add(fileName, data);
-                return datas;
+                files.Add(fileName, data);
+                return files;
             }
 
             List<String> lines = new List<String>();
@@ -57,7 +57,7 @@ namespace Ralnomex
             String sFileName = Path.GetFileNameWithoutExtension(fileName);
             String sExt = Path.GetExtension(fileName);
 
-            String main_file_name = sFileName;
+            String mainFileName = sFileName;
 
             String? GetLine(Int32 index)
             {
@@ -137,12 +137,12 @@ namespace Ralnomex
                                 {
                                     // Later blocks are named main#Type, then main#Type1,
                                     // main#Type2 and so on, picking the first name not yet used.
-                                    var ns = i == 0 ? "" : $"{i}";
-                                    var nStr = main_file_name + "#" + preToken + ns;
-                                    var newFileName = Path.Combine(sDir, nStr + sExt);
-                                    if (!datas.ContainsKey(newFileName))
+                                    var suffix = i == 0 ? "" : $"{i}";
+                                    var blockName = mainFileName + "#" + preToken + suffix;
+                                    var newFileName = Path.Combine(sDir, blockName + sExt);
+                                    if (!files.ContainsKey(newFileName))
                                     {
-                                        sFileName = nStr;
+                                        sFileName = blockName;
                                         break;
                                     }
                                     i++;
@@ -162,7 +162,7 @@ namespace Ralnomex
                     {
                         var newFileName = Path.Combine(sDir, sFileName + sExt);
                         String text = String.Join("\n", lines);
-                        datas.Add(Path.Combine(sDir, sFileName + sExt), Encoding.UTF8.GetBytes(text));
+                        files.Add(newFileName, Encoding.UTF8.GetBytes(text));
 
                         lines.Clear();
                         // Each new file starts with the header tokens copied at their original
@@ -180,7 +180,7 @@ namespace Ralnomex
                 }
             }
             
-            return datas;
+            return files;
         }
     }
 }

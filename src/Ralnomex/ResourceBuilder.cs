@@ -29,10 +29,10 @@ namespace Ralnomex
         internal Byte[]? MakeCRCC(String dir, String fileName)
         {
             var data = MakeRCC(dir);
-            RCC.RCCResourceLibrary result = new RCC.RCCResourceLibrary()
+            RCC.RCCResourceLibrary library = new RCC.RCCResourceLibrary()
             {
                 LibraryFormat = RCC.RCCResourceLibrary.Format.Binary,
-                CompressThreshold = 0, //компрессим все
+                CompressThreshold = 0, // compress everything
                 CompressLevel = 9,
                 Loader = _loader,
                 LogMessage = LogMessage
@@ -40,22 +40,21 @@ namespace Ralnomex
 
             using (var strQRC = GenerateStreamFromString(data))
             {
-                if (!result.InterpretResourceFile(strQRC, PathCombine.Combine(dir, fileName + ".qrc"), dir, false))
+                if (!library.InterpretResourceFile(strQRC, PathCombine.Combine(dir, fileName + ".qrc"), dir, false))
                 {
                     return null;
                 }
 
                 using (MemoryStream outfile = new MemoryStream())
                 {
-                    if (!result.Output(outfile))
+                    if (!library.Output(outfile))
                     {
                         return null;
                     }
 
-                    var outData = outfile.ToArray();
                     using (var cryptography = new Cryptography(fileName + ".crcc"))
                     {
-                        return cryptography.Encrypt(outData);
+                        return cryptography.Encrypt(outfile.ToArray());
                     }
 
                 }
