@@ -4,8 +4,8 @@ using Jint;
 namespace Ralnomex
 {
     /// <summary>
-    /// Класс для заполнения шаблонов
-    /// Пример шаблона: %{%{host.Address} name1}
+    /// Fills in templates.
+    /// Example of a template: %{%{host.Address} name1}
     /// </summary>
     public class Templator
     {
@@ -62,10 +62,10 @@ namespace Ralnomex
             {
                 if (escape.IsMatch(remainingString))
                 {
-                    var o = skipEscape();
-                    if (o != "}" && o != "{")
+                    var escaped = skipEscape();
+                    if (escaped != "}" && escaped != "{")
                         currentLiteral += "\\";
-                    currentLiteral += o;
+                    currentLiteral += escaped;
                     continue;
                 }
                 if (startVariable.IsMatch(remainingString))
@@ -130,9 +130,9 @@ namespace Ralnomex
             String skipEscape()
             {
                 skipRegex(escape);
-                var o = remainingString.Length > 0 ? new String(remainingString[0], 1) : "";
+                var escaped = remainingString.Length > 0 ? new String(remainingString[0], 1) : "";
                 skip();
-                return o;
+                return escaped;
             }
         }
 
@@ -183,7 +183,7 @@ namespace Ralnomex
                 var type = obj.GetType();
                 if (type.IsClass || (type.IsValueType && !type.IsPrimitive))
                 {
-                    // try find field
+                    // try find property
                     var prop = type.GetProperty(varName);
                     if (prop != null)
                     {
@@ -222,9 +222,9 @@ namespace Ralnomex
                     // Get text from text default properties or data source
                     if (varTokens.Count == 1)
                     {
-                        if (varTokens[0] is LiteralToken applyTokens)
+                        if (varTokens[0] is LiteralToken nameToken)
                         {
-                            var paths = applyTokens.Text.Split('.').ToList();
+                            var paths = nameToken.Text.Split('.').ToList();
                             if (paths.Count == 0)
                             {
                                 return "";
@@ -251,7 +251,7 @@ namespace Ralnomex
                                 if (replaceOnlyFound)
                                 {
                                     // With replaceOnlyFound an unknown variable is kept whole.
-                                    return "%{" + applyTokens.Text + "}";
+                                    return "%{" + nameToken.Text + "}";
                                 }
                             }
                         }
