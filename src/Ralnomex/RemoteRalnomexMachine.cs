@@ -118,7 +118,7 @@ namespace Ralnomex
                 throw new InvalidOperationException( "Remote client not initialized" );
 
             using var call = _client.UploadFile();
-            using( var ms = File.OpenRead( localPath ) )
+            using( var stream = File.OpenRead( localPath ) )
             {
                 await call.RequestStream.WriteAsync( new UploadFileRequest
                 {
@@ -126,12 +126,12 @@ namespace Ralnomex
                 } );
 
                 var part = new byte[ _maxSize ];
-                while( ms.Length - ms.Position > 0 )
+                while( stream.Length - stream.Position > 0 )
                 {
-                    if( ( ms.Length - ms.Position ) <= _maxSize )
-                        part = new byte[ ms.Length - ms.Position ];
+                    if( ( stream.Length - stream.Position ) <= _maxSize )
+                        part = new byte[ stream.Length - stream.Position ];
 
-                    await ms.ReadAsync( part );
+                    await stream.ReadAsync( part );
                     await call.RequestStream.WriteAsync( new UploadFileRequest
                     {
                         Data = new Data { Content = UnsafeByteOperations.UnsafeWrap( part ) }

@@ -183,22 +183,22 @@ internal class RemoteSSHMachine : BaseMachine
         var exitStatus = 0;
         // Echo is turned off so the sent command and the answers are not read back as output;
         // IUTF8 keeps multibyte input intact.
-        var termkvp = new Dictionary<Renci.SshNet.Common.TerminalModes, uint>()
+        var terminalModes = new Dictionary<Renci.SshNet.Common.TerminalModes, uint>()
         {
             { Renci.SshNet.Common.TerminalModes.ECHO, 0 },
             { Renci.SshNet.Common.TerminalModes.IUTF8, 1 }
         };
-        using (var shellStream = _sshClient.CreateShellStream("xterm", 256, 128, 1024, 512, 10240, termkvp))
+        using (var shellStream = _sshClient.CreateShellStream("xterm", 256, 128, 1024, 512, 10240, terminalModes))
         {
             string response = null;
             void OnShellStreamOnDataReceived(object sender, Renci.SshNet.Common.ShellDataEventArgs eventArgs)
             {
-                var res = _connectionInfo.Encoding.GetString(eventArgs.Data).Trim();
+                var text = _connectionInfo.Encoding.GetString(eventArgs.Data).Trim();
                 // Any chunk holding a key gets its answer, so one prompt split across two chunks
                 // may not be answered, and a repeated prompt is answered every time.
                 foreach (var answer in answers)
                 {
-                    if (res.Contains(answer.Key))
+                    if (text.Contains(answer.Key))
                         shellStream.WriteLine(answer.Value);
                 }
             }
@@ -268,9 +268,9 @@ internal class RemoteSSHMachine : BaseMachine
 
                     if (replaces != null)
                     {
-                        foreach (var kvp in replaces)
+                        foreach (var pair in replaces)
                         {
-                            response = response.Replace(kvp.Key, kvp.Value);
+                            response = response.Replace(pair.Key, pair.Value);
                         }
                     }
 

@@ -25,8 +25,7 @@ namespace Ralnomex.Build
             while (input.Contains('\n'))
             {
                 var index = input.IndexOf('\n');
-                var inp = input.Substring(0, index);
-                _currentLine.Append(inp);
+                _currentLine.Append(input.Substring(0, index));
                 // Carriage returns are stripped so CRLF input yields the same lines as LF.
                 var line = _currentLine.Replace("\r", "").ToString();
                 _currentLine.Clear();

@@ -5,13 +5,13 @@ namespace Ralnomex.Projects
 {
     public static class Reflection
     {
-        private static readonly Dictionary<string, System.Type> _typelookup;
+        private static readonly Dictionary<string, System.Type> _typeLookup;
 
         static Reflection()
         {
             // Keyed by simple type name, so two Item subclasses sharing a name make ToDictionary
             // throw.
-            _typelookup = typeof(Item).Assembly.GetTypes()
+            _typeLookup = typeof(Item).Assembly.GetTypes()
                 .Where(x => typeof(Item).IsAssignableFrom(x))
                 .ToDictionary(x => x.Name, x => x);
         }
@@ -19,10 +19,10 @@ namespace Ralnomex.Projects
         public static System.Type GetItemGroupContentTypeFromName(string name)
         {
             // Unknown names fall back to plain Item.
-            if (!_typelookup.TryGetValue(name, out var ret))
+            if (!_typeLookup.TryGetValue(name, out var type))
                 return typeof(Item);
 
-            return ret;
+            return type;
         }
     }
 }
