@@ -123,7 +123,7 @@ namespace Ralnomex.Build
                     var name = assemblyRef.Name;
                     var referenceVersion = assemblyRef.Version.ToString();
                     // A missing token becomes "", the same form FoundAssembly compares against.
-                    var referenceToken = !assemblyRef.PublicKeyOrToken.IsNullOrEmpty ? assemblyRef.PublicKeyOrToken.ToString() : "";
+                    var referenceToken = GetPublicKeyToken(assemblyRef);
 
                     FoundAssembly(0, path, name, referenceVersion, referenceToken, _searchPaths, visited);
                 }
@@ -266,7 +266,7 @@ namespace Ralnomex.Build
                 {
                     var referenceName = assemblyRef.Name;
                     var referenceVersion = assemblyRef.Version.ToString();
-                    var referenceToken = !assemblyRef.PublicKeyOrToken.IsNullOrEmpty ? assemblyRef.PublicKeyOrToken.ToString() : "";
+                    var referenceToken = GetPublicKeyToken(assemblyRef);
 
                     // Children resolve against the original directory, so mscorlib's own
                     // references land beside the file, not in mono/4.5.
